@@ -31,7 +31,8 @@ public sealed class ExampleHost
     /// <summary>
     /// Key names ("J", "LeftControl J") go down and are held for this frame; "move X Z" puts the
     /// player there; "hover NAME" points the player at a creature or ground item ("hover": at
-    /// nothing). False for "quit".
+    /// nothing); "inventory" opens or closes the inventory; "pointer X Y" puts the pointer at
+    /// those screen pixels. False for "quit".
     /// </summary>
     public bool Frame(string line)
     {
@@ -47,6 +48,10 @@ public sealed class ExampleHost
                 && float.TryParse(words[2], CultureInfo.InvariantCulture, out var z) && player)
                 player.transform.position = new Vector3(x, player.transform.position.y, z);
             else if (words.Length > 0 && words[0] == "hover" && player) Hover(player, words.Length > 1 ? words[1] : null);
+            else if (line == "inventory" && InventoryGui.instance) InventoryGui.instance.m_visible = !InventoryGui.instance.m_visible;
+            else if (words.Length == 3 && words[0] == "pointer" && float.TryParse(words[1], CultureInfo.InvariantCulture, out var px)
+                && float.TryParse(words[2], CultureInfo.InvariantCulture, out var py))
+                ZInput.pointerPosition = new Vector3(px, py, 0f);
             else if (words.Length > 0) System.Console.WriteLine("Unknown: " + line);
         }
         EngineLoop.Frame(FrameSeconds);

@@ -101,12 +101,13 @@ public class ServerTests
     }
 
     [Fact]
-    public void PinWritesRefuseBodiesTooLargeOrWithoutLength()
+    public void PinWritesRefuseBadRequestsBeforeTheGameSeesThem()
     {
         using var session = new Session("[Pins]\nAllowPinWrites = true\n");
         var large = "{\"type\":3,\"name\":\"" + new string('a', 4100) + "\",\"x\":1,\"z\":1}";
         Assert.Equal(413, Session.Call(HttpMethod.Post, "/v1/pins", large).status);
         Assert.StartsWith("HTTP/1.1 411", Session.Raw("POST /v1/pins HTTP/1.1\r\nHost: 127.0.0.1:45892\r\nContent-Type: application/json\r\n\r\n"));
+        Assert.Equal(400, Session.Call(HttpMethod.Post, "/v1/pins/checked", "{\"type\":3,\"name\":\"Tin\",\"x\":1,\"z\":1}").status);
         Assert.StartsWith("HTTP/1.1 415", Session.Raw("POST /v1/pins HTTP/1.1\r\nHost: 127.0.0.1:45892\r\nContent-Type: text/plain\r\nContent-Length: 2\r\n\r\n{}"));
     }
 
