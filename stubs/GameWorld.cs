@@ -242,7 +242,7 @@ public static class Utils
     public static float DistanceXZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
 }
 
-public enum UGCType { CharacterName, Text }
+public enum UGCType { CharacterName }
 
 public static class StringExtensionMethods
 {

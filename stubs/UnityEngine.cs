@@ -231,10 +231,8 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
 
         internal N.Vector3 Numeric => new N.Vector3(x, y, z);
-        internal static Vector3 From(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
     }
 
     /// <summary>A rotation; Euler angles are in degrees, applied z, then x, then y.</summary>
@@ -266,7 +264,6 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => From(N.Quaternion.Inverse(q.Numeric));
         public static Quaternion operator *(Quaternion a, Quaternion b) => From(a.Numeric * b.Numeric);
-        public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.From(N.Vector3.Transform(v.Numeric, q.Numeric));
 
         internal N.Quaternion Numeric => new N.Quaternion(x, y, z, w);
         private static Quaternion From(N.Quaternion q) => new Quaternion(q.X, q.Y, q.Z, q.W);
@@ -290,7 +287,9 @@ namespace UnityEngine
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { m = b.m * a.m };
 
-        public Vector3 MultiplyPoint3x4(Vector3 point) => Vector3.From(N.Vector3.Transform(point.Numeric, m));
+        public Vector3 MultiplyPoint3x4(Vector3 point) => From(N.Vector3.Transform(point.Numeric, m));
+
+        private static Vector3 From(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
     }
 
     public struct Bounds

@@ -50,6 +50,8 @@ public sealed class Session : IDisposable
             }
         });
         loop.Start();
+        // The plug-in reads the world in its first frame.
+        Send(null);
     }
 
     /// <summary>A line of input, taken by the next frame.</summary>
