@@ -44,14 +44,11 @@ public sealed class ExampleHost
             ZInput.Hold(new KeyCode[0]);
             if (line == "quit") return false;
             var player = Player.m_localPlayer;
-            if (words.Length == 3 && words[0] == "move" && float.TryParse(words[1], CultureInfo.InvariantCulture, out var x)
-                && float.TryParse(words[2], CultureInfo.InvariantCulture, out var z) && player)
+            if (Numbers(words, "move", out var x, out var z) && player)
                 player.transform.position = new Vector3(x, player.transform.position.y, z);
             else if (words.Length > 0 && words[0] == "hover" && player) Hover(player, words.Length > 1 ? words[1] : null);
             else if (line == "inventory" && InventoryGui.instance) InventoryGui.instance.m_visible = !InventoryGui.instance.m_visible;
-            else if (words.Length == 3 && words[0] == "pointer" && float.TryParse(words[1], CultureInfo.InvariantCulture, out var px)
-                && float.TryParse(words[2], CultureInfo.InvariantCulture, out var py))
-                ZInput.pointerPosition = new Vector3(px, py, 0f);
+            else if (Numbers(words, "pointer", out var px, out var py)) ZInput.pointerPosition = new Vector3(px, py, 0f);
             else if (words.Length > 0) System.Console.WriteLine("Unknown: " + line);
         }
         EngineLoop.Frame(FrameSeconds);
@@ -62,6 +59,14 @@ public sealed class ExampleHost
     {
         Object.Destroy(loader);
         ExampleWorld.Unload();
+    }
+
+    /// <summary>True for the command followed by two numbers.</summary>
+    private static bool Numbers(string[] words, string command, out float a, out float b)
+    {
+        b = 0f;
+        return float.TryParse(words.Length == 3 && words[0] == command ? words[1] : null, CultureInfo.InvariantCulture, out a)
+            && float.TryParse(words[2], CultureInfo.InvariantCulture, out b);
     }
 
     private static void Hover(Player player, string name)
@@ -90,7 +95,7 @@ public sealed class ExampleHost
         {
             if (!lines.TryTake(out var line) && lines.IsCompleted) break;
             if (!host.Frame(line)) break;
-            var wait = (int)(frame * 1000 / 30 - clock.ElapsedMilliseconds);
+            var wait = (int)(frame * FrameSeconds * 1000 - clock.ElapsedMilliseconds);
             if (wait > 0) Thread.Sleep(wait);
         }
         host.Stop();
