@@ -34,6 +34,7 @@ namespace LiveSeedMap
         private static ZNetScene piecesOf;
         private static float nextScan, nextSave;
         private static bool unsaved;
+        private static bool unreadable;
         private static volatile FrozenBuildings frozen;
         private static volatile string[] frozenTypes;
         private static volatile string self;
@@ -98,8 +99,11 @@ namespace LiveSeedMap
             worldUid = uid;
             string key = uid.ToString(CultureInfo.InvariantCulture);
             string stored = null;
+            // A file that exists but cannot be read is never saved over, so its buildings are not
+            // lost to a book that starts empty.
+            unreadable = false;
             try { if (File.Exists(FileOf(key))) stored = File.ReadAllText(FileOf(key)); }
-            catch (Exception e) { log?.LogWarning("Could not read the saved buildings: " + e.Message); }
+            catch (Exception e) { unreadable = true; log?.LogWarning("Could not read the saved buildings, so they are not saved over: " + e.Message); }
             book = BuildingBook.Load(stored, key);
             Publish();
             // A zero scan time makes the next tick scan at once instead of waiting up to three
@@ -141,7 +145,7 @@ namespace LiveSeedMap
 
         private static void Save(bool wait = false)
         {
-            if (book == null || !unsaved) return;
+            if (book == null || !unsaved || unreadable) return;
             // The flag is cleared before writing: a change made while the write runs sets it again
             // and is saved on the next round.
             unsaved = false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -118,6 +119,12 @@ public class WorldTests
             Assert.Equal(8, pieces.Count());
             Assert.Contains(pieces, row => (float)row[2] == 30f);
         }
+
+        // A file that cannot be read is not saved over, so the added wall stays in it.
+        var file = Path.Combine(config, "LiveSeedMap", "buildings-1734567890123.json");
+        using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+        using (new Session(config: config, loaded: () => ZNet.instance.m_isServer = false)) { }
+        Assert.Contains(JObject.Parse(File.ReadAllText(file))["pieces"], row => (float)row[2] == 30f);
         Directory.Delete(config, true);
     }
 
