@@ -39,7 +39,7 @@ namespace LiveSeedMap
         private static volatile string[] frozenTypes;
         private static volatile string self;
         private static string cachedJson;
-        private static int cachedVersion;
+        private static FrozenBuildings cachedFor;
         private static BepInEx.Logging.ManualLogSource log;
 
         public static int? Version { get { return book == null ? (int?)null : book.Version; } }
@@ -261,9 +261,10 @@ namespace LiveSeedMap
             string[] types = frozenTypes;
             if (f == null || types == null) return null;
             // The gate also serialises the background save, so building the JSON never overlaps a
-            // file write; a cached string is handed back while the frozen version has not moved.
+            // file write; a cached string is handed back while the frozen record is the same one, so
+            // another world's book never gets it.
             System.Threading.Monitor.Enter(cacheGate);
-            if (cachedJson != null && cachedVersion == f.Version) { System.Threading.Monitor.Exit(cacheGate); return cachedJson; }
+            if (cachedJson != null && cachedFor == f) { System.Threading.Monitor.Exit(cacheGate); return cachedJson; }
             try
             {
                 StringWriter text = new StringWriter(CultureInfo.InvariantCulture);
@@ -292,7 +293,7 @@ namespace LiveSeedMap
                     w.WriteEndObject();
                 }
                 cachedJson = text.ToString();
-                cachedVersion = f.Version;
+                cachedFor = f;
                 return cachedJson;
             }
             finally { System.Threading.Monitor.Exit(cacheGate); }
