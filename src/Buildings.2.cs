@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -35,6 +36,7 @@ namespace LiveSeedMap
         private static float nextScan, nextSave;
         private static bool unsaved;
         private static bool unreadable;
+        private static Task saving = Task.CompletedTask;
         private static volatile FrozenBuildings frozen;
         private static volatile string[] frozenTypes;
         private static volatile string self;
@@ -152,12 +154,15 @@ namespace LiveSeedMap
             FrozenBuildings copy = book.Freeze();
             if (wait)
             {
+                // The queued saves finish first, so an older copy never lands after this one.
+                saving.Wait();
                 Write(copy);
                 return;
             }
             // The file write runs on the thread pool so the game frame does not wait on disk; the
-            // copy was frozen first, so later changes cannot reach it.
-            ThreadPool.QueueUserWorkItem(_ =>
+            // copy was frozen first, so later changes cannot reach it. Each save follows the one
+            // before, so they land in order.
+            saving = saving.ContinueWith(_ =>
             {
                 lock (cacheGate) Write(copy);
             });
