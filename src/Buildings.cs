@@ -274,7 +274,7 @@ namespace LiveSeedMap
                 }
             }
             catch (System.Exception ex) when (ex is JsonException || ex is System.FormatException
-                || ex is System.InvalidCastException || ex is System.OverflowException)
+                || ex is System.InvalidCastException || ex is System.OverflowException || ex is System.ArgumentException)
             {
                 // Any parse or cast failure discards the rows already read and returns a fresh
                 // empty book.
