@@ -236,11 +236,11 @@ namespace LiveSeedMap
             // pieces at the edge of what is loaded are not taken as gone; with no local player
             // nothing counts as in reach.
             float reach = Capture.Reach(ZNet.instance.GetSyncedSimulationDistance(), ZoneSystem.instance.m_zoneSize) * 0.9f;
-            Vector3 here2 = player ? player.transform.position : Vector3.zero;
+            Vector3 here = player ? player.transform.position : Vector3.zero;
             book.Sweep(present, (x, z) =>
             {
                 if (!player) return false;
-                float dx = x - here2.x, dz = z - here2.z;
+                float dx = x - here.x, dz = z - here.z;
                 return dx * dx + dz * dz <= reach * reach;
             }, ScanEvery, ZNet.instance.IsServer());
         }
@@ -268,8 +268,8 @@ namespace LiveSeedMap
             // The gate also serialises the background save, so building the JSON never overlaps a
             // file write; a cached string is handed back while the frozen record is the same one, so
             // another world's book never gets it.
-            System.Threading.Monitor.Enter(cacheGate);
-            if (cachedJson != null && cachedFor == f) { System.Threading.Monitor.Exit(cacheGate); return cachedJson; }
+            Monitor.Enter(cacheGate);
+            if (cachedJson != null && cachedFor == f) { Monitor.Exit(cacheGate); return cachedJson; }
             try
             {
                 StringWriter text = new StringWriter(CultureInfo.InvariantCulture);
@@ -301,7 +301,7 @@ namespace LiveSeedMap
                 cachedFor = f;
                 return cachedJson;
             }
-            finally { System.Threading.Monitor.Exit(cacheGate); }
+            finally { Monitor.Exit(cacheGate); }
         }
 
         static string TypeOf(string name)
@@ -369,7 +369,7 @@ namespace LiveSeedMap
                         w.WriteValue(Math.Round(p.x, 3)); w.WriteValue(Math.Round(p.y, 3)); w.WriteValue(Math.Round(p.z, 3));
                     }
                     // A sloped mesh collider adds its rise along x and z.
-                    if (collider is MeshCollider mech && SlopeOf(mech.sharedMesh, m, out Vector2 rise))
+                    if (collider is MeshCollider mesh && SlopeOf(mesh.sharedMesh, m, out Vector2 rise))
                     {
                         w.WriteValue(Math.Round(rise.x, 3));
                         w.WriteValue(Math.Round(rise.y, 3));
@@ -416,29 +416,29 @@ namespace LiveSeedMap
             for (int i = 0; i < h.Length; i++) h[i] = float.NaN;
             // An 8 by 8 grid over the mesh's x and z span; the 0.001 floor keeps a flat span from
             // dividing by zero.
-            float sx = Mathf.Max(0.001f, maxX - minX) / 8, sz = Mathf.Max(0.001f, maxZ - minZ) / 8;
+            float cellX = Mathf.Max(0.001f, maxX - minX) / 8, cellZ = Mathf.Max(0.001f, maxZ - minZ) / 8;
             // The top of the mesh only.
             foreach (Vector3 w in world)
             {
                 // Cell index is column plus eight times row; points on the far edge are clamped
                 // into column or row seven.
-                int i = Mathf.Min(7, (int)((w.x - minX) / sx)) + 8 * Mathf.Min(7, (int)((w.z - minZ) / sz));
+                int i = Mathf.Min(7, (int)((w.x - minX) / cellX)) + 8 * Mathf.Min(7, (int)((w.z - minZ) / cellZ));
                 if (float.IsNaN(h[i]) || w.y > h[i]) h[i] = w.y;
             }
             // Least squares over the cells it has.
-            double n = 0, sxσ = 0, sz2 = 0, sy = 0, sxx = 0, szz = 0, sxz = 0, sxy = 0, szy = 0;
+            double n = 0, sx = 0, sz = 0, sy = 0, sxx = 0, szz = 0, sxz = 0, sxy = 0, szy = 0;
             for (int i = 0; i < h.Length; i++)
             {
                 if (float.IsNaN(h[i])) continue;
-                double x = minX + (i % 8 + 0.5) * sx, z = minZ + (i / 8 + 0.5) * sz, y = h[i];
-                n++; sxσ += x; sz2 += z; sy += y;
+                double x = minX + (i % 8 + 0.5) * cellX, z = minZ + (i / 8 + 0.5) * cellZ, y = h[i];
+                n++; sx += x; sz += z; sy += y;
                 sxx += x * x; szz += z * z; sxz += x * z; sxy += x * y; szy += z * y;
             }
             if (n < 4) return false;
             // Centred sums give the normal equations for y = a·x + b·z + c; a and b are the rise
             // per metre along x and z.
-            double dxx = sxx - sxσ * sxσ / n, dzz = szz - sz2 * sz2 / n, dxz = sxz - sxσ * sz2 / n;
-            double dxy = sxy - sxσ * sy / n, dzy = szy - sz2 * sy / n;
+            double dxx = sxx - sx * sx / n, dzz = szz - sz * sz / n, dxz = sxz - sx * sz / n;
+            double dxy = sxy - sx * sy / n, dzy = szy - sz * sy / n;
             double det = dxx * dzz - dxz * dxz;
             // A near-zero determinant means the cells lie on a line, so no plane can be fitted.
             if (Math.Abs(det) < 1e-9) return false;
