@@ -87,11 +87,8 @@ namespace LiveSeedMap
         /// <summary>Strips control characters and replaces angle brackets with spaces.</summary>
         public static string Clean(string text)
         {
-            string filtered = new string(System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(text ?? "", c => !char.IsControl(c)),
-                    c => c == '<' || c == '>' ? ' ' : c)));
-            return filtered.Trim();
+            return new string((text ?? "").Where(c => !char.IsControl(c))
+                .Select(c => c == '<' || c == '>' ? ' ' : c).ToArray()).Trim();
         }
 
         /// <summary>A distance the way a person reads it: metres under a kilometre, else kilometres.</summary>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -183,7 +184,7 @@ namespace LiveSeedMap
             {
                 World = World, Version = Version,
                 Prefabs = prefabs.ToArray(), Creators = creators.ToArray(),
-                Rows = System.Linq.Enumerable.ToArray(pieces.Values),
+                Rows = pieces.Values.ToArray(),
             };
         }
 
@@ -251,12 +252,12 @@ namespace LiveSeedMap
                 if (!(root["prefabs"] is JArray prefabList)) return book;
                 if (!(root["creators"] is JArray creatorList)) return book;
                 if (!(root["pieces"] is JArray rows)) return book;
-                var prefabs = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(prefabList, n => (string)n));
+                var prefabs = prefabList.Select(n => (string)n).ToArray();
                 // A creator string that does not parse becomes 0 instead of failing the whole
                 // load.
-                var creators = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(creatorList, i =>
-                        long.TryParse((string)i, NumberStyles.Integer, CultureInfo.InvariantCulture, out long v) ? v : 0L));
-                foreach (var row in System.Linq.Enumerable.OfType<JArray>(rows))
+                var creators = creatorList.Select(i =>
+                        long.TryParse((string)i, NumberStyles.Integer, CultureInfo.InvariantCulture, out long v) ? v : 0L).ToArray();
+                foreach (var row in rows.OfType<JArray>())
                 {
                     // Rows too short for all nine fields are skipped one by one rather than
                     // aborting the load.
