@@ -47,10 +47,10 @@ namespace LiveSeedMap
             try { o = JObject.Parse(body ?? ""); }
             catch (Exception) { problem = Json.Error("bad-request", "The body is not a JSON object."); return null; }
 
-            if (!Coordinate(o["x"], 10500f, out float x)
-                || !Coordinate(o["z"], 10500f, out float z))
+            if (!Coordinate(o["x"], PinArgs.MaxCoordinate, out float x)
+                || !Coordinate(o["z"], PinArgs.MaxCoordinate, out float z))
             {
-                problem = Json.Error("bad-request", $"\"x\" and \"z\" must be numbers within {10500f} m of the world centre.");
+                problem = Json.Error("bad-request", $"\"x\" and \"z\" must be numbers within {PinArgs.MaxCoordinate} m of the world centre.");
                 return null;
             }
 
@@ -101,7 +101,7 @@ namespace LiveSeedMap
             // shown as "1.0 km" instead; for example 999.6 gives "1.0 km" and 999.4 gives "999 m".
             return metres < 999.5f
                 ? Math.Round((double)metres).ToString("0", CultureInfo.InvariantCulture) + " m"
-                : (metres / MaxClearWithin).ToString("0.0", CultureInfo.InvariantCulture) + " km";
+                : (metres / 1000f).ToString("0.0", CultureInfo.InvariantCulture) + " km";
         }
 
         /// <summary>Reads a JSON number field into a float, rejecting everything that is not a finite number.</summary>

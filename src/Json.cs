@@ -27,7 +27,7 @@ namespace LiveSeedMap
 
                 w.WritePropertyName("v");
                 w.WriteValue(Protocol);
-                Field(w, "mod", "1.5.3");
+                Field(w, "mod", Plugin.Version);
 
                 w.WritePropertyName("world");
                 if (s.World == null)
