@@ -81,9 +81,9 @@ namespace LiveSeedMap
                 w.WriteStartObject();
                 // Version of this body's layout.
                 w.WritePropertyName("v"); w.WriteValue(1);
-                w.WritePropertyName("x"); w.WriteValue(Math.Round((double)anchor.x, 1));
-                w.WritePropertyName("z"); w.WriteValue(Math.Round((double)anchor.z, 1));
-                w.WritePropertyName("radius"); w.WriteValue(Math.Round((double)radius, 1));
+                w.WritePropertyName("x"); w.WriteValue(Math.Round(anchor.x, 1));
+                w.WritePropertyName("z"); w.WriteValue(Math.Round(anchor.z, 1));
+                w.WritePropertyName("radius"); w.WriteValue(Math.Round(radius, 1));
                 w.WritePropertyName("objects"); w.WriteStartArray();
                 // Sorted by prefab name with an ordinal comparison so the output order is stable;
                 // OrderBy keeps dictionary order among equal names.
@@ -92,9 +92,9 @@ namespace LiveSeedMap
                     w.WriteStartObject();
                     w.WritePropertyName("prefab"); w.WriteValue(o.prefab);
                     w.WritePropertyName("kind"); w.WriteValue(o.kind);
-                    w.WritePropertyName("x"); w.WriteValue(Math.Round((double)o.position.x, 2));
-                    w.WritePropertyName("y"); w.WriteValue(Math.Round((double)o.position.y, 2));
-                    w.WritePropertyName("z"); w.WriteValue(Math.Round((double)o.position.z, 2));
+                    w.WritePropertyName("x"); w.WriteValue(Math.Round(o.position.x, 2));
+                    w.WritePropertyName("y"); w.WriteValue(Math.Round(o.position.y, 2));
+                    w.WritePropertyName("z"); w.WriteValue(Math.Round(o.position.z, 2));
                     w.WriteEndObject();
                 }
                 w.WriteEndArray();

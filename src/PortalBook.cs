@@ -606,7 +606,7 @@ public static class Portals
         // Each scan counts as ScanEvery seconds toward MissingSeconds, whatever time actually
         // passed.
         book!.Sweep(visible,
-            portal => (bool)player && Sq(portal.X - here.x) + Sq(portal.Z - here.z) <= reach * reach,
+            portal => player && Sq(portal.X - here.x) + Sq(portal.Z - here.z) <= reach * reach,
             ScanEvery, own);
     }
 

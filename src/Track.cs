@@ -159,7 +159,7 @@ public static class Track
             groundY = Ground();
         }
 
-        text.m_position = new Vector3((float)target.X, groundY + Lift, (float)target.Z);
+        text.m_position = new Vector3(target.X, groundY + Lift, target.Z);
 
         textWait -= dt;
 
@@ -220,7 +220,7 @@ public static class Track
         groundY = Ground();
         shown = null;
         textWait = 0f;
-        var at = new Vector3((float)target!.X, groundY + Lift, (float)target.Z);
+        var at = new Vector3(target!.X, groundY + Lift, target.Z);
 
         var info = UserInfo.GetLocalUser();
         // An empty label is shown as "?".
@@ -256,14 +256,14 @@ public static class Track
     /// </summary>
     private static float Ground()
     {
-        var at = new Vector3((float)target!.X, 0f, (float)target.Z);
+        var at = new Vector3(target!.X, 0f, target.Z);
         // With no ZoneSystem, 30 is the fallback water level.
         var water = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
 
         if (!ZoneSystem.instance || !ZoneSystem.instance.GetGroundHeight(at, out var height))
         {
             height = WorldGenerator.instance != null
-                ? WorldGenerator.instance.GetHeight((float)target.X, (float)target.Z)
+                ? WorldGenerator.instance.GetHeight(target.X, target.Z)
                 : water;
         }
 
