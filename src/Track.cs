@@ -34,7 +34,7 @@ public static class Track
     private const float TextInterval = 0.25f;
 
     private static TrackArgs? target;
-    private static long world;
+    private static long worldUid;
     /// <summary>
     /// NaN means no height yet, which makes the next Tick read the ground.
     /// </summary>
@@ -83,7 +83,7 @@ public static class Track
                 // value, raised to at least 0.
                 target.ClearWithin ??= Mathf.Max(0f, defaultClearWithin);
                 // The world uid is stored so Tick can drop the ping once the world changes.
-                Track.world = world.m_uid;
+                worldUid = world.m_uid;
                 Show();
             }
 
@@ -110,7 +110,7 @@ public static class Track
         var world = ZNet.instance ? (World?)Capture.WorldField.GetValue(null) : null;
 
         // Leaving or switching worlds clears the ping, and the caller is told that pins changed.
-        if (world == null || world.m_uid != Track.world || !Chat.instance)
+        if (world == null || world.m_uid != worldUid || !Chat.instance)
         {
             // Gone with the world.
             Clear();
