@@ -11,7 +11,7 @@ namespace LiveSeedMap;
 
 /// <summary>
 /// Adds, removes and checks off pins on the game's own map. The web page asks for it through
-/// <c>/pin</c> (<see cref="LiveServer"/>); the game keeps its pins in <c>Minimap.m_pins</c>,
+/// <c>/v1/pins</c> (<see cref="LiveServer"/>); the game keeps its pins in <c>Minimap.m_pins</c>,
 /// so a pin added here is saved with the world like any other.
 /// </summary>
 public static class PinWrites

@@ -56,8 +56,7 @@ public sealed class Plugin : BaseUnityPlugin
             "Metres from a tracked target at which the game removes it, when the seed map does not say; " +
             "0 keeps it until the map removes it.");
 
-        // Origins are split on commas as written; no spaces are trimmed, so "a, b" keeps the
-        // leading space on "b".
+        // Origins are split on commas; LiveServer trims each one and drops a trailing "/".
         server = new LiveServer(Port, origins.Value.Split(','), Logger)
         {
             PinWritesAllowed = () => allowPinWrites.Value,
