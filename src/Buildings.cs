@@ -44,7 +44,7 @@ namespace LiveSeedMap
         private static FrozenBuildings cachedFor;
         private static BepInEx.Logging.ManualLogSource log;
 
-        public static int? Version { get { return book == null ? (int?)null : book.Version; } }
+        public static int? Version { get { return book == null ? null : book.Version; } }
 
         public static void Tick(float now, BepInEx.Logging.ManualLogSource logger)
         {

@@ -56,7 +56,7 @@ namespace LiveSeedMap
             var others = OthersField?.GetValue(minimap) as BitArray;
             // The explored hash is weighted by 31, so swapping the two planes changes the version.
             // The version is null while either field is missing.
-            version = explored == null || others == null ? (int?)null : Hash(explored) * 31 + Hash(others);
+            version = explored == null || others == null ? null : Hash(explored) * 31 + Hash(others);
             return version;
         }
 
